@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace ZalnoTo.UI;
+
+public partial class App : Application
+{
+}
