@@ -171,7 +171,7 @@ public sealed class EvritraDeviceService
     /// The first serial that "devices" lists ("SERIAL\tstate" lines), or null when none is listed
     /// or the tool cannot run.
     /// </summary>
-    private static async Task<string?> FindSerialAsync(string tool)
+    internal static async Task<string?> FindSerialAsync(string tool)
     {
         string? serial = null;
         try

@@ -125,6 +125,13 @@ public static class EvritraRootService
         {
             log($"[Root] Uninstalling {packageName}...");
             await EvritraDeviceService.RunAsync(EvritraPathService.GetAdbPath(), "[ADB]", log, "uninstall", packageName);
+            // The uninstall needs the booted tablet and the flash needs the bootloader, which a
+            // booted tablet never answers. One that adb does not see is already there.
+            if (await EvritraDeviceService.FindSerialAsync(EvritraPathService.GetAdbPath()) != null)
+            {
+                log("[Reboot] Rebooting to Bootloader / Fastboot...");
+                await EvritraDeviceService.RebootDeviceAsync("bootloader", log);
+            }
         }
         return await FlashRootImageAsync(stockImagePath, partition, dualSlot, log);
     }

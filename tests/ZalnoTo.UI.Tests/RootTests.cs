@@ -89,15 +89,7 @@ public class RootTests
         Assert.True(await EvritraRootService.InstallRootManagerApkAsync(apk, tablet.Add));
         Assert.Contains("KernelSU_v1.0.1.apk", File.ReadAllLines(tablet.DeviceFile("packages.txt")));
 
-        var unroot = EvritraRootService.UnrootDeviceAsync(stock, "init_boot", "me.weishu.kernelsu", false, tablet.Add);
-        // fastboot waits for the device; the user reboots it to the bootloader once the app is gone.
-        while (File.ReadAllText(tablet.DeviceFile("packages.txt")).Contains("me.weishu.kernelsu") && !unroot.IsCompleted)
-        {
-            await Task.Delay(50);
-        }
-        tablet.Mode = "fastboot";
-
-        Assert.True(await unroot);
+        Assert.True(await EvritraRootService.UnrootDeviceAsync(stock, "init_boot", "me.weishu.kernelsu", false, tablet.Add));
         Assert.Equal(new[] { "KernelSU_v1.0.1.apk" }, File.ReadAllLines(tablet.DeviceFile("packages.txt")));
         Assert.Equal("factory init_boot", Encoding.ASCII.GetString(tablet.Read("init_boot_a")));
     }
