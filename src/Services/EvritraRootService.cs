@@ -112,8 +112,23 @@ public static class EvritraRootService
             && await EvritraDeviceService.FastbootFlashPartitionAsync(partition + "_b", imagePath, log);
     }
 
-    public static Task<bool> InstallRootManagerApkAsync(string apkPath, Action<string> log) =>
-        EvritraDeviceService.RunAsync(EvritraPathService.GetAdbPath(), "[ADB]", log, "install", "-r", apkPath);
+    /// <summary>
+    /// Installs the manager app with adb. A root flash leaves the tablet in the bootloader, which
+    /// adb never sees, so a tablet that only fastboot sees is first booted to the system.
+    /// </summary>
+    public static async Task<bool> InstallRootManagerApkAsync(string apkPath, Action<string> log)
+    {
+        var adb = EvritraPathService.GetAdbPath();
+        if (await EvritraDeviceService.FindSerialAsync(adb) == null
+            && await EvritraDeviceService.FindSerialAsync(EvritraPathService.GetFastbootPath()) != null)
+        {
+            log("[Reboot] Rebooting to System...");
+            await EvritraDeviceService.RebootDeviceAsync("system", log);
+            // Booting takes a while; the install only works once adb sees the tablet again.
+            await EvritraDeviceService.RunAsync(adb, "[ADB]", log, "wait-for-device");
+        }
+        return await EvritraDeviceService.RunAsync(adb, "[ADB]", log, "install", "-r", apkPath);
+    }
 
     /// <summary>
     /// Removes the manager app when a package is given, then restores the stock image. A failed

@@ -74,6 +74,11 @@ public class RootTests
         {
             Assert.StartsWith("stock init_boot\nROOTPATCH family=ksu", Encoding.ASCII.GetString(tablet.Read(slot)));
         }
+        // The flash leaves the tablet in fastboot; the ticked manager install boots it first.
+        var apk = tablet.MakeFile("KernelSU_v1.0.1.apk", new byte[64]);
+        Assert.True(await EvritraRootService.InstallRootManagerApkAsync(apk, tablet.Add));
+        Assert.Contains("KernelSU_v1.0.1.apk", File.ReadAllLines(tablet.DeviceFile("packages.txt")));
+        Assert.Equal("adb", tablet.Mode);
         Assert.Null(await EvritraRootPatchService.PatchAsync("ksu", "init_boot", "", Path.Combine(tablet.Root, "missing.img"), null, Path.Combine(tablet.Root, "work2"), null, null, true, tablet.Add));
     }
 
