@@ -8,6 +8,7 @@ stand-ins. The tablet is the folder named by $ZALNOTO_DEVICE_DIR:
 """
 import os
 import sys
+import time
 
 
 def folder():
@@ -73,6 +74,17 @@ def packages():
 def set_packages(names):
     with open(_file("packages.txt"), "w") as f:
         f.writelines(name + "\n" for name in names)
+
+
+def wait_for(modes, error):
+    """Waits for the device to come up in one of the modes, like the real tools do (here for at
+    most 10 s), and returns that mode; fails with the error after that."""
+    deadline = time.monotonic() + 10
+    while (current := mode()) not in modes:
+        if time.monotonic() > deadline:
+            fail(error)
+        time.sleep(0.1)
+    return current
 
 
 def fail(message):
