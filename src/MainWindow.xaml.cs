@@ -475,12 +475,14 @@ namespace ZalnoTo.UI
             }
         }
 
-        private void FwPathTextBox_TextChanged(object sender, TextChangedEventArgs e)
+        private async void FwPathTextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
-            // Fires on every keystroke, but a load happens only once the text names an existing
-            // folder.
+            // Fires on every keystroke, but a load happens only once the text has stayed the same
+            // for half a second and names an existing folder, so the drive root and parent
+            // folders that a typed path passes through are not scanned on the way.
             var path = FwPathTextBox.Text.Trim();
-            if (Directory.Exists(path))
+            await Task.Delay(500);
+            if (path == FwPathTextBox.Text.Trim() && Directory.Exists(path))
             {
                 LoadRomFolder(path);
                 // The loader search uses the package's images folder when one was found, because
