@@ -59,7 +59,7 @@ namespace ZalnoTo.UI
 
             // The filter is applied to the default view, so the grid only ever shows rows that
             // FilterPartition accepts. It re-runs only when Refresh is called.
-            _partitionView = System.Windows.Data.CollectionViewSource.GetDefaultView(_partitions);
+            _partitionView = CollectionViewSource.GetDefaultView(_partitions);
             _partitionView.Filter = FilterPartition;
             PartitionDataGrid.ItemsSource = _partitionView;
 
@@ -113,7 +113,7 @@ namespace ZalnoTo.UI
             }
         }
 
-        public async System.Threading.Tasks.Task InitializeForSuiteAsync()
+        public async Task InitializeForSuiteAsync()
         {
             await _deviceService.RefreshAsync();
             AppendLog("[ZalnoTo] Unified Zalnoto ready.");
@@ -507,9 +507,8 @@ namespace ZalnoTo.UI
                 }
                 UpdatePartitionCount();
 
-                var fw = _romPackage.ImagesFolder;
-                var detectedRegion = ZalnoTo.UI.Services.EvritraRegionService.DetectProductRegion(
-                    Path.Combine(fw, "vendor_boot.img"));
+                var detectedRegion = EvritraRegionService.DetectProductRegion(
+                    Path.Combine(_romPackage.ImagesFolder, "vendor_boot.img"));
                 // Null means the region could not be read. All cross-region logic below is skipped
                 // when the region is unknown.
                 _romRegion = detectedRegion;
@@ -644,7 +643,7 @@ namespace ZalnoTo.UI
                 // The header shows checked only when every flashable row is ticked. Because
                 // protected partitions are never auto-ticked, a package containing one leaves the
                 // header unchecked even after Select All.
-                SelectAllCheckBox.IsChecked = total > 0 && selected == total ? true : false;
+                SelectAllCheckBox.IsChecked = total > 0 && selected == total;
             }
         }
 
@@ -720,9 +719,7 @@ namespace ZalnoTo.UI
             }
 
             // CROSS-REGION DETECTED: device hardware differs from ROM region
-            var deviceRegionUpper = _selectedDeviceRegion; // "PRC" or "ROW"
-            var romRegionUpper = _romRegion;
-            var suggestedCode = deviceRegionUpper == "PRC" ? "US" : "CN"; // cross pair
+            var suggestedCode = _selectedDeviceRegion == "PRC" ? "US" : "CN"; // cross pair
 
             // A suggestion is applied only while the selection is KEEP, so a code the user already
             // picked is never overridden. No selection is treated as KEEP.
@@ -739,12 +736,12 @@ namespace ZalnoTo.UI
                         break;
                     }
                 }
-                AppendLog($"[Region] ⚠️ CROSS-REGION DETECTED: {deviceRegionUpper} device + {romRegionUpper} ROM.");
+                AppendLog($"[Region] ⚠️ CROSS-REGION DETECTED: {_selectedDeviceRegion} device + {_romRegion} ROM.");
                 AppendLog($"[Region] Auto-selected country code: {suggestedCode} to prevent bootloop. Change in dropdown if needed.");
             }
             else
             {
-                AppendLog($"[Region] ⚠️ Cross-region flash detected ({deviceRegionUpper} device + {romRegionUpper} ROM). Country code already set to: {currentCode}.");
+                AppendLog($"[Region] ⚠️ Cross-region flash detected ({_selectedDeviceRegion} device + {_romRegion} ROM). Country code already set to: {currentCode}.");
             }
         }
 
@@ -815,7 +812,6 @@ namespace ZalnoTo.UI
                     stablePort = candidate;
                     await Task.Delay(1000, _portWaitCts.Token);
                 }
-                stablePort = null;
             }
             catch (OperationCanceledException)
             {
@@ -848,7 +844,6 @@ namespace ZalnoTo.UI
 
                 if (isRomPrc != isDevicePrc)
                 {
-                    var romRegionUpper = _romRegion;
                     var currentCode = CountryCodeComboBox.SelectedItem is CountryCodeItem item ? item.Code : "KEEP";
                     if (currentCode == "KEEP")
                     {
@@ -1381,7 +1376,7 @@ namespace ZalnoTo.UI
                 return;
             }
 
-            var selectedContent = RootTargetPartComboBox.SelectedItem as System.Windows.Controls.ComboBoxItem;
+            var selectedContent = RootTargetPartComboBox.SelectedItem as ComboBoxItem;
             // The partition is the first word of the item label, so "init_boot (Android 13+)"
             // becomes "init_boot" and "boot (legacy)" becomes "boot".
             var targetPart = selectedContent?.Content.ToString()?.Split(' ')[0] ?? "init_boot";
@@ -1505,7 +1500,7 @@ namespace ZalnoTo.UI
                 return;
             }
 
-            var selectedContent = UnrootTargetPartComboBox.SelectedItem as System.Windows.Controls.ComboBoxItem;
+            var selectedContent = UnrootTargetPartComboBox.SelectedItem as ComboBoxItem;
             var targetPart = selectedContent?.Content.ToString()?.Split(' ')[0] ?? "init_boot";
             var dualSlot = UnrootDualSlotCheckBox.IsChecked ?? false;
             // The package is uninstalled only when the box is ticked. The field is filled in by
