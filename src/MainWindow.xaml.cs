@@ -981,7 +981,6 @@ namespace ZalnoTo.UI
 
         private EvritraDeviceModelItem? CreateRomModel(string imagesFolder, string? fingerprint, string loaderText)
         {
-            // [Fingerprint Parsing Phase]
             // Unified parsing: handles TB322FC (internal China) and TB322FU (global) variants
             string modelName = "AUTO";
             if (!string.IsNullOrWhiteSpace(fingerprint))
@@ -1031,7 +1030,7 @@ namespace ZalnoTo.UI
 
             // A model missing from the supported list still returns an item, with an empty country
             // partition, Snapdragon 8 Gen 3 set to false, and no region conversion.
-            var kb = ZalnoTo.UI.Models.EvritraDeviceModelItem.SupportedModels
+            var knownModel = EvritraDeviceModelItem.SupportedModels
                 .FirstOrDefault(m => m.Key.Equals(modelName, StringComparison.OrdinalIgnoreCase));
 
             return new EvritraDeviceModelItem(
@@ -1039,10 +1038,10 @@ namespace ZalnoTo.UI
                 fingerprint ?? modelName,
                 modelName,
                 storageType,
-                kb?.CountryPartition ?? "",
+                knownModel?.CountryPartition ?? "",
                 loader,
-                kb?.IsSnapdragon8Gen3 ?? false,
-                kb?.RegionStrategy ?? RegionConvertStrategy.None);
+                knownModel?.IsSnapdragon8Gen3 ?? false,
+                knownModel?.RegionStrategy ?? RegionConvertStrategy.None);
         }
 
         private void StopFlash_Click(object sender, RoutedEventArgs e)
@@ -1283,8 +1282,8 @@ namespace ZalnoTo.UI
 
             // Only the display label and repository take part in the fetch; the other fields are
             // placeholders.
-            var mockItem = new RootProviderItem(selected, selected, repoUrl, "com.root.manager", "init_boot", selected);
-            var release = await EvritraRootService.FetchLatestReleaseAsync(mockItem, AppendLog);
+            var provider = new RootProviderItem(selected, selected, repoUrl, "com.root.manager", "init_boot", selected);
+            var release = await EvritraRootService.FetchLatestReleaseAsync(provider, AppendLog);
             // A null result leaves the previous release and card in place.
             if (release is not null)
             {
