@@ -72,12 +72,12 @@ public sealed class EvritraRegionService
         string newExt = isEuTarget ? "XE" : "XX";
         byte[] findXX = System.Text.Encoding.ASCII.GetBytes($"{oldCode}XX");
         byte[] findXE = System.Text.Encoding.ASCII.GetBytes($"{oldCode}XE");
-        byte[] replX = System.Text.Encoding.ASCII.GetBytes($"{targetCountryCode}{newExt}");
+        byte[] replacement = System.Text.Encoding.ASCII.GetBytes($"{targetCountryCode}{newExt}");
 
         int replaced = 0;
         // Both suffixes of the old code are rewritten to the single new suffix.
-        replaced += ReplaceAllOccurrences(data, findXX, replX);
-        replaced += ReplaceAllOccurrences(data, findXE, replX);
+        replaced += ReplaceAllOccurrences(data, findXX, replacement);
+        replaced += ReplaceAllOccurrences(data, findXE, replacement);
 
         if (replaced == 0)
         {
@@ -129,11 +129,11 @@ public sealed class EvritraRegionService
                 string newExt = isEuTarget ? "XE" : "XX";
                 byte[] findXX = System.Text.Encoding.ASCII.GetBytes($"{oldCode}XX");
                 byte[] findXE = System.Text.Encoding.ASCII.GetBytes($"{oldCode}XE");
-                byte[] replX = System.Text.Encoding.ASCII.GetBytes($"{targetCountryCode}{newExt}");
+                byte[] replacement = System.Text.Encoding.ASCII.GetBytes($"{targetCountryCode}{newExt}");
 
                 int replaced = 0;
-                replaced += ReplaceAllOccurrences(data, findXX, replX);
-                replaced += ReplaceAllOccurrences(data, findXE, replX);
+                replaced += ReplaceAllOccurrences(data, findXX, replacement);
+                replaced += ReplaceAllOccurrences(data, findXE, replacement);
                 if (replaced == 0)
                 {
                     return new RegionPatchResult(false, oldCode, null, backupPath, "Pattern replacement failed in byte stream.");
@@ -144,7 +144,7 @@ public sealed class EvritraRegionService
                 // The reread bytes are a separate buffer, so this replace call does not change the
                 // file. Its return value is the number of new-code patterns now on disk, and it
                 // must be at least the number just written.
-                if (ReplaceAllOccurrences(verify, replX, findXX) < replaced)
+                if (ReplaceAllOccurrences(verify, replacement, findXX) < replaced)
                 {
                     return new RegionPatchResult(false, oldCode, null, backupPath, "Written data could not be verified.");
                 }
@@ -354,7 +354,7 @@ public sealed class EvritraRegionService
         {
             return false;
         }
-        for (int i = 0; i < 8; i++)
+        for (int i = 0; i < VendorBootMagic.Length; i++)
         {
             if (image[i] != VendorBootMagic[i])
             {
@@ -560,9 +560,8 @@ public sealed class EvritraRegionService
             var ranges = GetFdtRanges(data, layout.DtbStart, layout.DtbEnd - layout.DtbStart);
             if (ranges != null && ranges.Count > 0)
             {
-                const string prop = "product_region\0";
-                int prc = IndexOfSequence(data, System.Text.Encoding.ASCII.GetBytes(prop + "PRC"));
-                int row = IndexOfSequence(data, System.Text.Encoding.ASCII.GetBytes(prop + "ROW"));
+                int prc = IndexOfSequence(data, System.Text.Encoding.ASCII.GetBytes(pattern + "PRC"));
+                int row = IndexOfSequence(data, System.Text.Encoding.ASCII.GetBytes(pattern + "ROW"));
                 if (row >= 0)
                 {
                     return "ROW";
